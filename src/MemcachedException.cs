@@ -1,0 +1,10 @@
+using System;
+
+namespace Netcached
+{
+    public class MemcachedException : Exception
+    {
+        public MemcachedException(string message)
+            : base(message) { }
+    }
+}
