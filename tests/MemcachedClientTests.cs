@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Netcached.Tests
@@ -209,6 +210,18 @@ namespace Netcached.Tests
             {
                 Assert.Throws<ArgumentException>(() => this.first.Set(key, "x"));
             }
+        }
+
+        [Fact]
+        public void KeyOnAContinuumPointDoesNotHang()
+        {
+            Task<object> task = Task.Run(() =>
+            {
+                this.first.Set("127.0.0.10", "x");
+                return this.first.Get("127.0.0.10");
+            });
+            Assert.True(task.Wait(TimeSpan.FromSeconds(5)));
+            Assert.Equal("x", task.Result);
         }
     }
 }

@@ -65,7 +65,7 @@ namespace Netcached.Hash
             int lowerBound = -1;
 
             // Check last element
-            if (array[array.Length - 1] < key)
+            if (array[array.Length - 1] <= key)
             {
                 lowerBound = array.Length - 1;
             }
@@ -80,7 +80,7 @@ namespace Netcached.Hash
                         lowerBound = middle;
                         break;
                     }
-                    else if (array[middle] < key)
+                    else if (array[middle] <= key)
                     {
                         min = middle + 1;
                     }
