@@ -316,6 +316,11 @@ namespace Netcached
                 throw new ArgumentNullException("Key(s) for the 'get' command are null");
             }
 
+            foreach (string key in keys)
+            {
+                ValidateKey(key);
+            }
+
             // Multi-get across the given memcached servers
             // Distribute objects according to the server where each is located
             Dictionary<string, SocketWrapper> objectKeySocketMap = GetSocketsForKeys(keys);

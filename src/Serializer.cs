@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -83,12 +84,12 @@ namespace Netcached
             }
             else if (o is Decimal)
             {
-                bytes = Encoding.UTF8.GetBytes(((decimal)o).ToString());
+                bytes = Encoding.UTF8.GetBytes(((decimal)o).ToString(CultureInfo.InvariantCulture));
                 serializedType = SerializedType.DECIMAL;
             }
             else if (o is DateTime)
             {
-                bytes = BitConverter.GetBytes(((DateTime)o).Ticks);
+                bytes = BitConverter.GetBytes(((DateTime)o).ToBinary());
                 serializedType = SerializedType.DATETIME;
             }
             else
@@ -185,11 +186,11 @@ namespace Netcached
                 }
                 else if (serializedType == SerializedType.DECIMAL)
                 {
-                    objectToReturn = decimal.Parse(Encoding.UTF8.GetString(bytes));
+                    objectToReturn = decimal.Parse(Encoding.UTF8.GetString(bytes), CultureInfo.InvariantCulture);
                 }
                 else if (serializedType == SerializedType.DATETIME)
                 {
-                    objectToReturn = new DateTime(BitConverter.ToInt64(bytes, 0));
+                    objectToReturn = DateTime.FromBinary(BitConverter.ToInt64(bytes, 0));
                 }
                 else if (serializedType == SerializedType.OBJECT)
                 {

@@ -98,9 +98,12 @@ namespace Netcached
 		private SocketWrapper CreateSocket()
 		{
 			SocketWrapper socket = new SocketWrapper(serverAddress, port, sendReceiveTimeout, this);
-			// List<T>.Add is not thread-safe, and this runs without a lock, so concurrent callers
-			// can race on socketList.
-			socketList.Add(socket);
+			socket.IsWorking = true;
+			// List<T>.Add is not thread-safe, so it runs under socketLock.
+			lock (socketLock)
+			{
+				socketList.Add(socket);
+			}
 			return socket;
 		}
 
@@ -114,12 +117,15 @@ namespace Netcached
 			{
 				// A dead socket is discarded. A live one is also discarded once MaxSockets idle
 				// sockets are already queued, so a MaxSockets of zero or less, including the
-				// config default of -1, means nothing is ever pooled. The queue is touched without
-				// taking socketLock, and IsWorking is not cleared here.
-				if (socketQueue.Count < this.MaxSockets && socket.IsAlive)
+				// config default of -1, means nothing is ever pooled. The queue is touched under
+				// socketLock, and IsWorking is not cleared here.
+				lock (socketLock)
 				{
-					socketQueue.Enqueue(socket);
-					return;
+					if (socketQueue.Count < this.MaxSockets && socket.IsAlive)
+					{
+						socketQueue.Enqueue(socket);
+						return;
+					}
 				}
 
 				this.RemoveSocketFromPool(socket);
@@ -132,7 +138,10 @@ namespace Netcached
 		/// <param name="socket">SocketWrapper to remove.</param>
 		public void RemoveSocketFromPool(SocketWrapper socket)
 		{
-			socketList.Remove(socket);
+			lock (socketLock)
+			{
+				socketList.Remove(socket);
+			}
 			socket.Dispose();
 		}
 

@@ -52,7 +52,15 @@ namespace Netcached
             this.ServerAddress = serverAddress;
 
             // Connect
-            this.socket.Connect(serverAddress, port);
+            try
+            {
+                this.socket.Connect(serverAddress, port);
+            }
+            catch
+            {
+                this.socket.Close();
+                throw;
+            }
 
             // Create stream
             this.stream = new BufferedStream(new NetworkStream(this.socket));
@@ -122,10 +130,13 @@ namespace Netcached
             }
             else if (line.StartsWith("ERROR"))
             {
+                // An error line ends the reply, so the socket is free for the next command
+                this.ReturnToPool();
                 throw new MemcachedException("Client sent a nonexistent command name.");
             }
             else if (line.StartsWith("CLIENT_ERROR") || line.StartsWith("SERVER_ERROR"))
             {
+                this.ReturnToPool();
                 throw new MemcachedException(line);
             }
         }
@@ -144,7 +155,7 @@ namespace Netcached
                 int read = stream.Read(result, offset, expectedBytes - offset);
                 if (read <= 0)
                 {
-                    break;
+                    throw new MemcachedException("The connection closed before the whole value was received");
                 }
                 offset += read;
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -56,6 +57,20 @@ namespace Netcached.Tests
 
             Assert.Null(this.first.Get("type-missing"));
             Assert.Equal(0, this.first.Get<int>("type-missing"));
+
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            this.first.Set("type-decimal-culture", 12.345m);
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+            Assert.Equal(12.345m, this.first.Get("type-decimal-culture"));
+            CultureInfo.CurrentCulture = culture;
+
+            int before = CurrentConnections();
+            for (int i = 0; i < 5; i++)
+            {
+                Assert.Throws<MemcachedException>(() => this.first.Set("too-large", new byte[2 * 1024 * 1024]));
+            }
+            Assert.True(CurrentConnections() - before < 3);
         }
 
         [Fact]
@@ -181,12 +196,27 @@ namespace Netcached.Tests
         /// </summary>
         private static int StoredLength(string key)
         {
+            return int.Parse(ServerLine("get " + key, "VALUE")[3]);
+        }
+
+        private static int CurrentConnections()
+        {
+            return int.Parse(ServerLine("stats", "STAT curr_connections ")[2]);
+        }
+
+        /// <summary>
+        /// Sends a command to 127.0.0.1 on its own connection and returns the words of the first reply line that starts with the prefix.
+        /// </summary>
+        private static string[] ServerLine(string command, string prefix)
+        {
             using (var tcp = new TcpClient("127.0.0.1", MemcachedServers.Port))
             using (var reader = new StreamReader(tcp.GetStream()))
             {
-                byte[] command = System.Text.Encoding.ASCII.GetBytes("get " + key + "\r\n");
-                tcp.GetStream().Write(command, 0, command.Length);
-                return int.Parse(reader.ReadLine().Split(' ')[3]);
+                byte[] bytes = System.Text.Encoding.ASCII.GetBytes(command + "\r\n");
+                tcp.GetStream().Write(bytes, 0, bytes.Length);
+                string line;
+                while (!(line = reader.ReadLine()).StartsWith(prefix)) { }
+                return line.Split(' ');
             }
         }
 
@@ -209,6 +239,7 @@ namespace Netcached.Tests
             foreach (string key in new[] { "", "with space", new string('k', 251), "bell\u0007" })
             {
                 Assert.Throws<ArgumentException>(() => this.first.Set(key, "x"));
+                Assert.Throws<ArgumentException>(() => this.first.Get(new[] { "good-key", key }));
             }
         }
 
