@@ -10,13 +10,7 @@ namespace Netcached
 	internal class SocketPool : IDisposable
 	{
 		#region Declarations
-		/// <summary>
-		/// Only socketLock is ever assigned. socketDeletionLock and socketReturnLock stay null, so
-		/// locking on them would throw.
-		/// </summary>
 		private object socketLock;
-		private object socketDeletionLock;
-		private object socketReturnLock;
 		private Queue<SocketWrapper> socketQueue;
 		/// <summary>
 		/// Every socket ever created is tracked here, whether it is idle or checked out. Dispose
