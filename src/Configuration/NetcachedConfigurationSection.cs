@@ -65,8 +65,8 @@ namespace Netcached.Configuration
 				// Matching ignores case, so "gzip" selects GZip. An unknown name falls back to
 				// Deflate. Enum.TryParse also accepts numeric strings, including numbers that
 				// match no defined member.
-				bool IsNumeric = Enum.TryParse<CompressionAlgorithm>(this["compressionAlgorithm"].ToString(), true, out compressionAlgorithm);
-				if (!IsNumeric)
+				bool IsParsed = Enum.TryParse<CompressionAlgorithm>(this["compressionAlgorithm"].ToString(), true, out compressionAlgorithm);
+				if (!IsParsed)
 					return CompressionAlgorithm.Deflate;
 				return compressionAlgorithm;
 			}
@@ -84,8 +84,7 @@ namespace Netcached.Configuration
 		{
 			get
 			{
-				ServerCollection servers = (ServerCollection)this["servers"];
-				return servers;
+				return (ServerCollection)this["servers"];
 			}
 		}
 		#endregion
