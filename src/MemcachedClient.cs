@@ -365,11 +365,11 @@ namespace Netcached
 
                 if (response.StartsWith("VALUE"))
                 {
-                    string[] s_tokens = response.Split(' ');
-                    string key = s_tokens[1];
-                    int flags = int.Parse(s_tokens[2]);
-                    int bytesToRead = int.Parse(s_tokens[3]);
-                    ulong casUnique = s_tokens.Length == 5 ? ulong.Parse(s_tokens[4]) : 0;
+                    string[] tokens = response.Split(' ');
+                    string key = tokens[1];
+                    int flags = int.Parse(tokens[2]);
+                    int bytesToRead = int.Parse(tokens[3]);
+                    ulong casUnique = tokens.Length == 5 ? ulong.Parse(tokens[4]) : 0;
 
                     // Receive the promised bytes from the socket
                     byte[] buffer = socket.ReadData(bytesToRead);
